@@ -1,6 +1,6 @@
 using CMS_CORE_Library.Models.DataStructures;
 using Step.CmsConnectManager;
-using Step.Config.ServerConfig;
+using Step.Config;
 using Step.Database.Controllers;
 using Step.Model;
 using Step.Model.DTOModels;
@@ -93,22 +93,20 @@ namespace Step.Core.ThreadsFunctions {
                                         case "currprog":
                                             {
                                                 // A value-less currprog, repstarget or repsdone
-                                                // message returns from the whole method, which ends
-                                                // this polling thread instead of skipping the
-                                                // message.
-                                                if (m154.Parameters.Count() < 3) return;
+                                                // message is skipped, and still acknowledged below.
+                                                if (m154.Parameters.Count() < 3) break;
                                                 RedisController.WriteProductionName(m154.Process, m154.Parameters[2]);
                                                 break;
                                             }
                                         case "repstarget":
                                             {
-                                                if (m154.Parameters.Count() < 3) return;
+                                                if (m154.Parameters.Count() < 3) break;
                                                 RedisController.WriteProductionRepsTarget(m154.Process, m154.Parameters[2]);
                                                 break;
                                             }
                                         case "repsdone":
                                             {
-                                                if (m154.Parameters.Count() < 3) return;
+                                                if (m154.Parameters.Count() < 3) break;
                                                 RedisController.WriteProductionRepsDone(m154.Process, m154.Parameters[2]);
                                                 break;
                                             }
@@ -136,10 +134,10 @@ namespace Step.Core.ThreadsFunctions {
                                 // Write into file
                                 var row = $"Path_0{m154.Process}_";
                                 var value = "";
-                                // Parameters[0] is read here without a count check, so an empty
-                                // parameter list throws on this line; messages not starting with
-                                // "MTC" are neither written nor acknowledged in this branch.
-                                if (m154.Parameters[0] == "MTC")
+                                // Only messages whose first parameter is "MTC" and that carry a
+                                // subcommand are written; the others are neither written nor
+                                // acknowledged in this branch.
+                                if (m154.Parameters.Count() >= 2 && m154.Parameters[0] == "MTC")
                                 {
                                     switch (m154.Parameters[1].ToLower())
                                     {
@@ -168,10 +166,10 @@ namespace Step.Core.ThreadsFunctions {
                                     if (m154.Parameters.Count() > 2)
                                         value = m154.Parameters[2];
 
-                                    if (!Directory.Exists(ServerStartupConfig.MTCFolderPath + @"\DATA"))
-                                        Directory.CreateDirectory(ServerStartupConfig.MTCFolderPath + @"\DATA");
+                                    if (!Directory.Exists(Path.Combine(ServerStartupConfig.MTCFolderPath, "DATA")))
+                                        Directory.CreateDirectory(Path.Combine(ServerStartupConfig.MTCFolderPath, "DATA"));
 
-                                    var filePath = ServerStartupConfig.MTCFolderPath + @"\DATA\CmsGeneralStatus.mtc";
+                                    var filePath = Path.Combine(ServerStartupConfig.MTCFolderPath, "DATA", "CmsGeneralStatus.mtc");
                                     if (!File.Exists(filePath))
                                     {
                                         using (File.Create(filePath))

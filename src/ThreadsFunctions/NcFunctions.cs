@@ -1,17 +1,9 @@
 using TALDAREN_CORE_Library.Models;
 using Step.Config;
-using Step.Database.FileUtils;
-using Step.Database.StepDbManagers.CoreDbManagers;
-using Step.Database.StepDbManagers.SqliteDbManagers.InitManagers;
-using Step.Database.StepDbManagers.SqliteDbManagers.LoggerManagers;
 using Step.Model.DTOModels;
 using Step.Model.DTOModels.Scada;
-using Step.Model.Entities.StepDb.Logging;
 using Step.Model.Enums;
 using Step.NC;
-using Step.Utils;
-using Step.Utils.Custom;
-using Step.Utils.Enums;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

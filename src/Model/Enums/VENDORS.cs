@@ -1,0 +1,4 @@
+namespace Step.Model.Enums
+{
+    public enum VENDORS { SIEMENS }
+}

@@ -1,0 +1,7 @@
+namespace Step.Model
+{
+    public class LanguageModel
+    {
+        public string IsoId { get; set; }
+    }
+}
