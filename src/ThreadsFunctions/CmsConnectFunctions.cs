@@ -249,6 +249,7 @@ namespace Step.Core.ThreadsFunctions {
                 var counter = 1;
                 Dictionary<string, string> enAlarms = null;
                 Dictionary<string, string> itAlarms = null;
+                Dictionary<string, string> currAlarms = null;
                 foreach (var language in languages)
                 {
                     // English and Italian each have a dedicated slot; any other language is
@@ -270,6 +271,7 @@ namespace Step.Core.ThreadsFunctions {
                     }
                     else
                     {
+                        currAlarms = tmpAlarms;
                         if (!RedisController.WriteAlarmsConfigCurr(tmpAlarms))
                             ExceptionManager.ManageError(ERROR_LEVEL.INTERNAL, Constants.CMS_CONNECT_SETUP_ALARM_MESSAGE, false);
                     }
@@ -282,16 +284,16 @@ namespace Step.Core.ThreadsFunctions {
                     ++counter;
                 }
 
-                // With fewer than three languages the current-language slot is filled with
-                // English, or with Italian when English is absent; with three or more the slot
-                // keeps what the loop wrote. For example, English plus German leaves English in
-                // the current slot.
-                if (languages.Count < 3 && enAlarms != null)
+                // With fewer than three languages and the current-language slot left unwritten
+                // by the loop, the slot is filled with English, or with Italian when English is
+                // absent; otherwise it keeps what the loop wrote. For example, English plus German
+                // leaves German in the current slot.
+                if (languages.Count < 3 && currAlarms == null && enAlarms != null)
                 {
                     if (!RedisController.WriteAlarmsConfigCurr(enAlarms))
                         ExceptionManager.ManageError(ERROR_LEVEL.INTERNAL, Constants.CMS_CONNECT_SETUP_ALARM_MESSAGE, false);
                 }
-                else if (languages.Count < 3 && itAlarms != null)
+                else if (languages.Count < 3 && currAlarms == null && itAlarms != null)
                 {
                     if (!RedisController.WriteAlarmsConfigCurr(itAlarms))
                         ExceptionManager.ManageError(ERROR_LEVEL.INTERNAL, Constants.CMS_CONNECT_SETUP_ALARM_MESSAGE, false);

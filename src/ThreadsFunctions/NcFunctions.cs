@@ -4,6 +4,7 @@ using Step.Model.DTOModels;
 using Step.Model.DTOModels.Scada;
 using Step.Model.Enums;
 using Step.NC;
+using Step.Utils;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -13,6 +14,7 @@ using System.Threading;
 using Step.Model.DTOModels.AlarmModels;
 using Step.Model.DTOModels.ToolModels;
 using TeamDev.SDK.MVVM;
+using static Step.Model.Constants;
 
 namespace Step.Core.ThreadsFunctions
 {
@@ -362,8 +364,10 @@ namespace Step.Core.ThreadsFunctions
             {
                 ncAdapter.Dispose();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ExceptionManager.ManageError(ERROR_LEVEL.INTERNAL, $"{MethodBase.GetCurrentMethod().Name}: {ex.Message}", false);
+                ncAdapter.Dispose();
             }
         }
 

@@ -67,7 +67,7 @@ namespace Step.Core.Tests
 
         [Theory]
         [InlineData(new[] { "en", "it", "de" }, "Not-Halt gedrückt")]
-        [InlineData(new[] { "en", "de" }, "Emergency stop pressed")]
+        [InlineData(new[] { "en", "it" }, "Emergency stop pressed")]
         public void SetupWritesTheAlarmTranslationsOfTheLanguagesTheNcOffers(string[] ncLanguages, string currentAlarm)
         {
             nc.Write("Languages", ncLanguages);

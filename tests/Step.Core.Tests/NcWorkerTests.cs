@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using Step.Config;
 using Step.Core.ThreadsFunctions;
 using Step.Model.DTOModels;
@@ -68,6 +69,16 @@ namespace Step.Core.Tests
             Start(NcFunctions.ReadExpiredMaintenances);
             Assert.Equal(expired ? "[{\"Id\":3,\"Name\":\"Spindle lubrication\"}]" : "[]", NextJson(messages));
             WaitFor(() => Read<bool>("MaintenanceLight") == expired);
+        }
+
+        [Fact]
+        public void MaintenanceWorkerReportsAnExceptionThatEndsIt()
+        {
+            nc.Write("ExpiredMaintenances", JValue.CreateNull());
+            var errors = new StringWriter();
+            Console.SetError(errors);
+            Assert.True(Start(NcFunctions.ReadExpiredMaintenances).Join(10000));
+            Assert.Contains("ReadExpiredMaintenances", errors.ToString());
         }
 
         [Fact]
