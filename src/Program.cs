@@ -54,10 +54,13 @@ namespace Step.Core
                 .ToList();
             workers.Add(CmsConnectFunctions.ReadM154Data);
             if (ServerStartupConfig.CmsConnectReady) workers.Add(CmsConnectFunctions.SetupCmsConnect);
+            // The console is set up before the workers start: under Mono, its first use from
+            // several threads at once can leave Console.Out throwing on every line.
+            var input = Console.In;
             var threads = workers.Select(worker => new Thread(worker) { IsBackground = true }).ToList();
             threads.ForEach(thread => thread.Start());
 
-            Console.ReadLine();
+            input.ReadLine();
             threads.ForEach(thread => thread.Abort());
             threads.ForEach(thread => thread.Join());
             foreach (var stat in ThreadsSupportFunctions.Stats)
