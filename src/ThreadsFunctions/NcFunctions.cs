@@ -14,6 +14,7 @@ using System.Threading;
 using Step.Model.DTOModels.AlarmModels;
 using Step.Model.DTOModels.ToolModels;
 using TeamDev.SDK.MVVM;
+using static CMS_CORE_Library.Models.Constants;
 using static Step.Model.Constants;
 
 namespace Step.Core.ThreadsFunctions
@@ -40,7 +41,7 @@ namespace Step.Core.ThreadsFunctions
                 var err = ncAdapter.Connect();
                 // A failed first connect is only reported and does not end the thread. The loop
                 // then finds the control disconnected and goes through RestoreConnection.
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -96,7 +97,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -105,7 +106,7 @@ namespace Step.Core.ThreadsFunctions
                     {
                         err = ncAdapter.GetNcAlarms(out DTOAlarmsModel dtoAlarmModel);
 
-                        if (err.errorCode != 0)
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE)
                         {
                             ThreadsSupportFunctions.ManageLibraryError(err);
                         }
@@ -138,7 +139,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -146,7 +147,7 @@ namespace Step.Core.ThreadsFunctions
                     if (ncAdapter.numericalControl.NC_IsConnected())
                     {
                         err = ncAdapter.GetPowerOnData(out DTOPowerOnDataModel DTOPowerOnData);
-                        if (err.errorCode != 0)
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE)
                         {
                             ThreadsSupportFunctions.ManageLibraryError(err);
                         }
@@ -179,7 +180,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -187,7 +188,7 @@ namespace Step.Core.ThreadsFunctions
                     if (ncAdapter.numericalControl.NC_IsConnected())
                     {
                         err = ncAdapter.GetProcessesData(out DTOProcessesDataModel DTOProcessData);
-                        if (err.errorCode != 0)
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE)
                         {
                             ThreadsSupportFunctions.ManageLibraryError(err);
                         }
@@ -195,7 +196,7 @@ namespace Step.Core.ThreadsFunctions
                         {
                             // Soft keys are read only when the process read succeeded.
                             err = ncAdapter.GetNcSoftKeys(out List<DTONcSoftKeyModel> DTONcSoftKeys);
-                            if (err.errorCode != 0)
+                            if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE)
                             {
                                 ThreadsSupportFunctions.ManageLibraryError(err);
                             }
@@ -234,7 +235,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -242,7 +243,7 @@ namespace Step.Core.ThreadsFunctions
                     if (ncAdapter.numericalControl.NC_IsConnected())
                     {
                         err = ncAdapter.GetM155Data(out List<DTOM155InputModel> DTOM155Inputs);
-                        if (err.errorCode != 0)
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE)
                         {
                             ThreadsSupportFunctions.ManageLibraryError(err);
                         }
@@ -288,7 +289,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -296,7 +297,7 @@ namespace Step.Core.ThreadsFunctions
                     if (ncAdapter.numericalControl.NC_IsConnected())
                     {
                         err = ncAdapter.GetFunctionsMappedWithNC(out List<DTORuntimeFunctionalityModel> DTOEnabledFunction);
-                        if (err.errorCode != 0)
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE)
                         {
                             ThreadsSupportFunctions.ManageLibraryError(err);
                         }
@@ -330,7 +331,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -338,7 +339,7 @@ namespace Step.Core.ThreadsFunctions
                     if (ncAdapter.numericalControl.NC_IsConnected())
                     {
                         err = ncAdapter.GetExpiredMaintenances(out List<DTOExpiredMaintenanceModel> DTOMaintenanceInputs);
-                        if (err.errorCode != 0)
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE)
                         {
                             ThreadsSupportFunctions.ManageLibraryError(err);
                         }
@@ -346,7 +347,7 @@ namespace Step.Core.ThreadsFunctions
                             MessageServices.Current.Publish("SEND_EXPIRED_MAINTENANCES_DATA", null, DTOMaintenanceInputs);
                         //fallback in case light isn't sent to plc
                         err = ncAdapter.ManageCandies();
-                        if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
                     }
                     else
                     {
@@ -381,7 +382,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -389,7 +390,7 @@ namespace Step.Core.ThreadsFunctions
                     if (ncAdapter.numericalControl.NC_IsConnected())
                     {
                         err = ncAdapter.GetUserSoftKeys(out List<DTOUserSoftKeyModel> DTOUserSoftKeys);
-                        if (err.errorCode != 0)
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE)
                         {
                             ThreadsSupportFunctions.ManageLibraryError(err);
                         }
@@ -422,7 +423,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -430,7 +431,7 @@ namespace Step.Core.ThreadsFunctions
                     if (ncAdapter.numericalControl.NC_IsConnected())
                     {
                         err = ncAdapter.GetHeadsData(out List<DTOHeadModel> DTOHeadsInput);
-                        if (err.errorCode != 0)
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE)
                         {
                             ThreadsSupportFunctions.ManageLibraryError(err);
                         }
@@ -463,7 +464,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -471,7 +472,7 @@ namespace Step.Core.ThreadsFunctions
                     if (ncAdapter.numericalControl.NC_IsConnected())
                     {
                         err = ncAdapter.ReadAxisData(out List<DTOAxisNameModel> DTOAxesNames);
-                        if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
                         else MessageServices.Current.Publish("SEND_AXIS_NAMES_DATA", null, DTOAxesNames);
                     }
                     else
@@ -501,7 +502,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
 
                 while (true)
@@ -510,7 +511,7 @@ namespace Step.Core.ThreadsFunctions
                     if (ncAdapter.numericalControl.NC_IsConnected())
                     {
                         err = ncAdapter.GetAxesPositionsBySelectedProcess(out DTOAxesModel DTOAxesData);
-                        if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
                         else MessageServices.Current.Publish("SEND_AXES", null, DTOAxesData);
                     }
                     else
@@ -540,7 +541,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = siemensToolTableAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -549,7 +550,7 @@ namespace Step.Core.ThreadsFunctions
                     {
                         err = siemensToolTableAdapter.GetMagazineStatus(out DTOMagazineActionModel DTOMagazineAction);
 
-                        if (err.errorCode != 0)
+                        if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE)
                         {
                             ThreadsSupportFunctions.ManageLibraryError(err);
                         }
@@ -583,7 +584,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -629,7 +630,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncToolTableAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -675,7 +676,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncToolTableAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -721,7 +722,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
@@ -771,7 +772,7 @@ namespace Step.Core.ThreadsFunctions
             try
             {
                 var err = ncAdapter.Connect();
-                if (err.errorCode != 0) ThreadsSupportFunctions.ManageLibraryError(err);
+                if (err.errorCode != CMS_ERROR_VALUES.ERR_CODE_NONE) ThreadsSupportFunctions.ManageLibraryError(err);
 
                 while (true)
                 {
