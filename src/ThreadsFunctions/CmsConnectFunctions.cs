@@ -237,9 +237,7 @@ namespace Step.Core.ThreadsFunctions {
                 if (languages == null)
                     return;
 
-                ICollection<System.Globalization.CultureInfo> supportedLanguages = new List<System.Globalization.CultureInfo>();
-                var numericalControl = ncAdapter.numericalControl;
-                var error = numericalControl.NC_GetAvailableLanguages(out supportedLanguages);
+                var error = ncAdapter.numericalControl.NC_GetAvailableLanguages(out ICollection<System.Globalization.CultureInfo> supportedLanguages);
                 if (error.IsError())
                     ThreadsSupportFunctions.ManageLibraryError(error);
 
@@ -309,7 +307,7 @@ namespace Step.Core.ThreadsFunctions {
 
         public async static void SetupCmsConnectConnection()
         {
-            var sdk = new MConnectSDKWrapper();
+            new MConnectSDKWrapper();
         }
     }
 }
